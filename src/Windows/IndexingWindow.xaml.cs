@@ -106,7 +106,7 @@ namespace ffxvScout.Windows
                             p_WorkerCancelled = true;
                             break;
                         }
-                        EARC archive = EARC.Open(earc);
+                        EArchive archive = EARC.Open(earc);
 
                         foreach (EArchiveFile file in archive.Files)
                         {
