@@ -244,6 +244,7 @@ namespace ffxvScout.Pages
 			}
 
 			EArchive _archive = new EArchive();
+			List<EArchiveFileCreation> _files;
 			string _filesFolder = System.IO.Path.GetFullPath(Dialog.FileName + ".files\\");
 			using (Stream _infoStream = File.OpenRead(Dialog.FileName))
 			{
@@ -264,7 +265,7 @@ namespace ffxvScout.Pages
 					_archive.Flags = _reader.ReadUInt32();
 					var _mk = _reader.ReadInt64();
 					_archive.Files = new List<EArchiveFile>();
-					p_Files = new List<EArchiveFileCreation>();
+					_files = new List<EArchiveFileCreation>();
 
 					// FileCount from the header sets how many entries are read. A truncated file
 					// makes the reader throw partway through.
@@ -314,7 +315,7 @@ namespace ffxvScout.Pages
 
 						// GetFullPath resolves ".." segments, so a stored Path that climbs out of
 						// the files folder is caught here. The whole load is abandoned and
-						// p_Archive is left as it was.
+						// p_Archive, p_Files and the list are left as they were.
 						string _fullFilePath = System.IO.Path.GetFullPath(_filesFolder + _fileCreation.Path);
 						if (!_fullFilePath.StartsWith(_filesFolder, StringComparison.OrdinalIgnoreCase))
 						{
@@ -326,11 +327,14 @@ namespace ffxvScout.Pages
 						// folder.
 						_fileCreation.FilePath = Dialog.FileName + ".files\\" + _fileCreation.Path;
 						_archive.Files.Add(_fileCreation);
-						p_Files.Add(_fileCreation);
+						_files.Add(_fileCreation);
 					}
 				}
 			}
 			p_Archive = _archive;
+			p_Files = _files;
+			lvFiles.ItemsSource = p_Files;
+			lvFiles.Items.Refresh();
 		}
 
 		private void lvFiles_SelectionChanged(object sender, SelectionChangedEventArgs e)
