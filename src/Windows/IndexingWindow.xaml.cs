@@ -164,9 +164,9 @@ namespace ffxvScout.Windows
                     break;
                 }
                 earcs.AddRange(CheckDirectory(dir));
-                earcs.AddRange(Directory.GetFiles(dir, "*.earc"));
                 p_Worker.ReportProgress(earcs.Count, new object[] { 0 });
             }
+            earcs.AddRange(Directory.GetFiles(path, "*.earc"));
 
             return earcs;
         }
