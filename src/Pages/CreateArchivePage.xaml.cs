@@ -333,6 +333,7 @@ namespace ffxvScout.Pages
 			}
 			p_Archive = _archive;
 			p_Files = _files;
+			ShowArchiveSettings();
 			lvFiles.ItemsSource = p_Files;
 			lvFiles.Items.Refresh();
 		}
@@ -534,13 +535,7 @@ namespace ffxvScout.Pages
 			EArchive _archive = EARC.Open(Dialog.FileName);
 			p_Archive = _archive;
 
-			txtbBlockSize.Text = p_Archive.BlockSize.ToString();
-			txtbChunkSize.Text = p_Archive.ChunkSize.ToString();
-			ckbEncryptFileHeaders.IsChecked = p_Archive.EncryptedMetaData;
-			ckbFFXVBinMod.IsChecked = (p_Archive.Flags & 0x8) != 0;
-			ckbHasLooseData.IsChecked = (p_Archive.Flags & 0x1) != 0;
-			ckbHasLocaleData.IsChecked = (p_Archive.Flags & 0x2) != 0;
-			ckbDebugArchive.IsChecked = (p_Archive.Flags & 0x4) != 0;
+			ShowArchiveSettings();
 
 			p_Files = new List<EArchiveFileCreation>();
 			foreach (var _f in _archive.Files)
@@ -566,6 +561,18 @@ namespace ffxvScout.Pages
 			p_Files.Sort((x, y) => x.FilePath.CompareTo(y.FilePath));
 			lvFiles.ItemsSource = p_Files;
 			lvFiles.Items.Refresh();
+		}
+
+		// Shows p_Archive's header values in the Archive Settings boxes, which Save Archive reads back.
+		private void ShowArchiveSettings()
+		{
+			txtbBlockSize.Text = p_Archive.BlockSize.ToString();
+			txtbChunkSize.Text = p_Archive.ChunkSize.ToString();
+			ckbEncryptFileHeaders.IsChecked = p_Archive.EncryptedMetaData;
+			ckbFFXVBinMod.IsChecked = (p_Archive.Flags & 0x8) != 0;
+			ckbHasLooseData.IsChecked = (p_Archive.Flags & 0x1) != 0;
+			ckbHasLocaleData.IsChecked = (p_Archive.Flags & 0x2) != 0;
+			ckbDebugArchive.IsChecked = (p_Archive.Flags & 0x4) != 0;
 		}
 
 		private void bReplaceFile_Click(object sender, RoutedEventArgs e)
