@@ -49,8 +49,13 @@ namespace ffxvScout.Windows
         private void p_Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Setting DialogResult closes the window, so it closes by itself only on a finished
-            // run.
-            if (!p_WorkerCancelled)
+            // run, or as a failure when the work threw.
+            if (e.Error != null)
+            {
+                MessageBox.Show("Unable to index the archives.\n\n" + e.Error.Message, "Error Indexing Archives", MessageBoxButton.OK, MessageBoxImage.Error);
+                DialogResult = false;
+            }
+            else if (!p_WorkerCancelled)
                 DialogResult = true;
         }
 
@@ -90,6 +95,7 @@ namespace ffxvScout.Windows
             List<string> files = CheckDirectory(p_Parent.InstallationPath);
             if (p_Worker.CancellationPending)
             {
+                p_WorkerCancelled = true;
                 return;
             }
             p_Worker.ReportProgress(files.Count, new object[] { 1 });
@@ -112,8 +118,9 @@ namespace ffxvScout.Windows
                         {
                             if (p_Worker.CancellationPending)
                             {
-                                // Leaves only the inner loop. The outer check then sets
-                                // p_WorkerCancelled and stops.
+                                // Also marks the run cancelled when this is the last archive, where
+                                // no outer check follows.
+                                p_WorkerCancelled = true;
                                 break;
                             }
                             // Each line holds the directory, filename, archive path and data path,
