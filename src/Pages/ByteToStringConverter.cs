@@ -28,7 +28,10 @@ namespace ffxvScout.Pages
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			var hex = value as string;
-			// Reads two characters at each even offset, so "0aff" gives {0x0a, 0xff}.
+			// Reads two characters at each even offset, so "0aff" gives {0x0a, 0xff}. Text of odd
+			// length, as while typing, leaves the source as it was.
+			if (hex.Length % 2 != 0)
+				return Binding.DoNothing;
 			return Enumerable.Range(0, hex.Length).
 				Where(x => x % 2 == 0).
 				Select(x => System.Convert.ToByte(hex.Substring(x, 2), 16)).

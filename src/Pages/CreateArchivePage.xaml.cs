@@ -122,8 +122,9 @@ namespace ffxvScout.Pages
 			p_Archive.ChunkSize = _chunkSize;
 			p_Archive.EncryptedMetaData = _encryptHeaders;
 			// Archive flag bits are 0x1 loose data, 0x2 locale data, 0x4 debug, 0x8 bin mod,
-			// matching how bOpenArchive_Click sets the checkboxes. Bits are ORed into the existing
-			// Flags value.
+			// matching how bOpenArchive_Click sets the checkboxes. These four bits are cleared and
+			// set from the checkboxes; other bits of the existing Flags value are kept.
+			p_Archive.Flags &= ~0xFu;
 			if (_ffxvBinMod)
 			{
 				p_Archive.Flags |= 0x8;
@@ -395,7 +396,7 @@ namespace ffxvScout.Pages
 				}
 				else
 				{
-					file.Flags ^= flag;
+					file.Flags &= ~flag;
 				}
 			}
 			// Shows the flags as binary padded to at least eight digits, e.g. flags 0x12 display

@@ -142,6 +142,8 @@ namespace ffxvScout.Pages
 			bExtract.IsEnabled = true;
 			bExtractAll.IsEnabled = true;
 			pbExtract.Value = 0;
+			if (e.Error != null)
+				System.Windows.MessageBox.Show("Unable to extract the files.\n\n" + e.Error.Message, "Error Extracting Files", MessageBoxButton.OK, MessageBoxImage.Error);
 		}
 
 		private void P_Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)

@@ -65,6 +65,8 @@ namespace ffxvScout.Pages
 		private void P_ExtractWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			pbSearch.Value = 0;
+			if (e.Error != null)
+				System.Windows.MessageBox.Show("Unable to extract the files.\n\n" + e.Error.Message, "Error Extracting Files", MessageBoxButton.OK, MessageBoxImage.Error);
 		}
 
 		private void P_ExtractWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -194,6 +196,9 @@ namespace ffxvScout.Pages
 
 		private void Search()
 		{
+			// A search still running is left to finish; the click is ignored.
+			if (this.p_Worker.IsBusy)
+				return;
 			bool searchPath = ckbSearchPath.IsChecked ?? false;
 			bool searchFilename = ckbSearchFilename.IsChecked ?? false;
 			bool containsOnly = ckbContainsOnly.IsChecked ?? false;
@@ -207,7 +212,8 @@ namespace ffxvScout.Pages
 
 		/// <summary>
 		/// Wildcard match: the first term must be a prefix, middle terms must appear in order, and
-		/// the last term must end the rest. "ab*cd*ef" matches "abXcdYef".
+		/// the last term must end the rest. "ab*cd*ef" matches "abXcdYef". A single term must both
+		/// start and end the text, so an exact name matches itself.
 		/// </summary>
 		private SearchResult SearchOrdered(string[] entry, string searchArea, string[] searchTerms)
 		{
@@ -222,7 +228,7 @@ namespace ffxvScout.Pages
 				// Cutting the text after the first hit forces the next term to appear later.
 				searchText = searchText.Substring(searchText.IndexOf(term) + term.Length);
 			}
-			if (!searchText.EndsWith(searchTerms[searchTerms.Length - 1]))
+			if (!(searchTerms.Length == 1 ? searchArea : searchText).EndsWith(searchTerms[searchTerms.Length - 1]))
 				return null;
 			// Only ordered matches fill DataPath.
 			return new SearchResult() { Path = entry[0], Filename = entry[1], Archive = entry[2], DataPath = entry[3] };
@@ -245,7 +251,8 @@ namespace ffxvScout.Pages
 
 		private void mExtractFile_Click(object sender, RoutedEventArgs e)
 		{
-			if (lvSearchResults.SelectedItems.Count <= 0)
+			// An extraction still running is left to finish; the click is ignored.
+			if (lvSearchResults.SelectedItems.Count <= 0 || this.p_ExtractWorker.IsBusy)
 				return;
 
 			var extractionDir = !string.IsNullOrWhiteSpace(p_Parent.ExtractionPath) ? p_Parent.ExtractionPath : string.Empty;
@@ -264,13 +271,14 @@ namespace ffxvScout.Pages
 			SearchResult[] selectedFiles = new SearchResult[lvSearchResults.SelectedItems.Count];
 			lvSearchResults.SelectedItems.CopyTo(selectedFiles, 0);
 			EArchiveFile[] eArchiveFiles = this.GetEArchiveFiles(selectedFiles);
-			// Same argument layout as the extraction worker in OpenArchivePage.
-			this.p_ExtractWorker.RunWorkerAsync(new object[] { lvSearchResults.SelectedItems.Count, extractionDir + "\\", eArchiveFiles });
+			// Same argument layout as the extraction worker in OpenArchivePage. The count is that of
+			// the files found, which may be fewer than the selected rows.
+			this.p_ExtractWorker.RunWorkerAsync(new object[] { eArchiveFiles.Length, extractionDir + "\\", eArchiveFiles });
 		}
 
 		/// <summary>
-		/// Reopens each result's archive and takes the first file with an equal Filename. A result
-		/// with no equal name adds nothing.
+		/// Reopens each result's archive and takes the first file with an equal Directory and
+		/// Filename. A result with no equal path adds nothing.
 		/// </summary>
 		private EArchiveFile[] GetEArchiveFiles(SearchResult[] searchResults)
 		{
@@ -280,7 +288,7 @@ namespace ffxvScout.Pages
 				var archive = EARC.Open(res.Archive);
 				foreach (var file in archive.Files)
 				{
-					if (file.Filename == res.Filename)
+					if (file.Directory == res.Path && file.Filename == res.Filename)
 					{
 						eFiles.Add(file);
 						break;

@@ -106,6 +106,7 @@ namespace ffxvScout.Pages
 			p_ParentWindow.InstallationPath = txtbInstallationPath.Text;
 			p_ParentWindow.ExtractionPath = txtbExtractionPath.Text;
 			p_ParentWindow.ShowExtractTo = ckbShowExtractTo.IsChecked ?? false;
+			CheckStatus();
 		}
 	}
 }

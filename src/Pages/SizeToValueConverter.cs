@@ -14,13 +14,13 @@ namespace ffxvScout.Pages
 			var dvalue = double.Parse(value.ToString());
 
 			var count = 0;
-			while (dvalue > 1)
+			do
 			{
 				dvalue /= 1024;
 				count++;
-			}
+			} while (dvalue >= 1);
 			// The loop divides once too often, so one step is undone: 2048 ends at 0.00195 with
-			// count 2, then becomes 2 with count 1, giving "2 KB".
+			// count 2, then becomes 2 with count 1, giving "2 KB"; 0 and 1 end with count 0, in B.
 			dvalue *= 1024;
 			count -= 1;
 
