@@ -78,7 +78,7 @@ namespace ffxvScout
 
         private void Menu_MouseLeave(object sender, MouseEventArgs e)
         {
-            (sender as TextBlock).Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
+            (sender as TextBlock).Foreground = new SolidColorBrush(Colors.Black);
         }
 
         private void Menu_MouseDown(object sender, MouseButtonEventArgs e)
@@ -150,7 +150,6 @@ namespace ffxvScout
                         while (!reader.EndOfStream)
                         {
                             string[] settingText = reader.ReadLine().Split('=');
-                            bool tempBool = false;
                             // An empty line, a line without '=', or a value that contains '='
                             // stops loading. Settings read before that line are kept.
                             if (settingText.Length != 2)
@@ -167,8 +166,8 @@ namespace ffxvScout
                             {
                                 // A value that does not parse as a bool leaves ShowExtractTo
                                 // unchanged.
-                                if (bool.TryParse(settingText[1], out tempBool))
-                                    ShowExtractTo = tempBool;
+                                if (bool.TryParse(settingText[1], out bool showExtractTo))
+                                    ShowExtractTo = showExtractTo;
                             }
                         }
                     }
@@ -179,7 +178,7 @@ namespace ffxvScout
         public void OpenArchive(string path)
         {
             // Must stay equal to the index Menu_MouseUp uses for the Open Archive page.
-            p_CurrentPage = 0/* Index of Open Archive page */;
+            p_CurrentPage = 0;
             fContent.Navigate(p_OpenArchive);
             (p_OpenArchive as OpenArchivePage).OpenPassedArchive(path);
         }
