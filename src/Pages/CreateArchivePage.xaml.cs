@@ -75,10 +75,9 @@ namespace ffxvScout.Pages
 
 		private void bSaveArchive_Click(object sender, RoutedEventArgs e)
 		{
-			uint _blockSize = 0x200;
-			uint _chunkSize = 0x80;
-			// The initial values are replaced by TryParse. Block size is in bytes and chunk size
-			// in kilobytes, per the messages.
+			uint _blockSize;
+			uint _chunkSize;
+			// Block size is in bytes and chunk size in kilobytes, per the messages.
 			if (!uint.TryParse(txtbBlockSize.Text, out _blockSize))
 			{
 				MessageBox.Show("Unable to parse block size. Please enter the block size alignment in bytes.", "Error Creating Archive", MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -140,20 +139,6 @@ namespace ffxvScout.Pages
 			if (_debugArchive)
 			{
 				p_Archive.Flags |= 0x4;
-			}
-
-			List<EArchiveFileCreation> _files = new List<EArchiveFileCreation>();
-			for (int i = 0; i < p_Files.Count; i++)
-			{
-				EArchiveFileCreation _file = new EArchiveFileCreation
-				{
-					DataPath = p_Files[i].DataPath,
-					Flags = p_Files[i].Flags,
-					Path = p_Files[i].Path,
-					SizeUncompressed = p_Files[i].SizeUncompressed,
-					FilePath = p_Files[i].FilePath
-				};
-				_files.Add(_file);
 			}
 
 			EARC.CreateArchive(Dialog.FileName, p_Archive, p_Files);
@@ -264,7 +249,8 @@ namespace ffxvScout.Pages
 					_archive.FileHeaderOffset = _reader.ReadUInt32();
 					_archive.FilePathOffset = _reader.ReadUInt32();
 					_archive.Flags = _reader.ReadUInt32();
-					var _mk = _reader.ReadInt64();
+					// MasterKey, which the loaded archive does not take.
+					_reader.ReadInt64();
 					_archive.Files = new List<EArchiveFile>();
 					_files = new List<EArchiveFileCreation>();
 
@@ -275,7 +261,8 @@ namespace ffxvScout.Pages
 						EArchiveFileCreation _fileCreation = new EArchiveFileCreation();
 
 						_fileCreation.ChunkKey = _reader.ReadUInt16();
-						var _compressed = _reader.ReadBoolean();
+						// Compressed, which Flags already holds.
+						_reader.ReadBoolean();
 
 						_fileCreation.DataOffset = _reader.ReadInt64();
 
@@ -292,7 +279,8 @@ namespace ffxvScout.Pages
 						_fileCreation.DataPath = Encoding.UTF8.GetString(_dataPathBytes.ToArray());
 						_fileCreation.DataPathOffset = _reader.ReadUInt32();
 
-						var _encrypted = _reader.ReadBoolean();
+						// Encrypted, which Flags already holds.
+						_reader.ReadBoolean();
 
 						_fileCreation.Flags = _reader.ReadUInt32();
 						_fileCreation.Hash = _reader.ReadInt64();
@@ -616,7 +604,7 @@ namespace ffxvScout.Pages
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			// Parses the text as a hex number into a long.
-			return Int64.Parse(value as string, System.Globalization.NumberStyles.HexNumber);
+			return long.Parse(value as string, NumberStyles.HexNumber);
 		}
 	}
 
@@ -633,7 +621,7 @@ namespace ffxvScout.Pages
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			// Any text other than "Yes" converts back to false.
-			return (value as string == "Yes" ? true : false);
+			return value as string == "Yes";
 		}
 	}
 }
