@@ -169,12 +169,8 @@ namespace ffxvScout.Pages
 				return false;
 
 			var indexWindow = new IndexingWindow(p_Parent);
-			var result = indexWindow.ShowDialog();
 			// ShowDialog returns bool?, and only an explicit true counts as success.
-			if (result != null && result == true)
-				return true;
-			else
-				return false;
+			return indexWindow.ShowDialog() == true;
 		}
 
 		private void bIndexFiles_Click(object sender, RoutedEventArgs e)

@@ -38,7 +38,7 @@ namespace ffxvScout.Pages
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			return long.Parse((value as string), NumberStyles.HexNumber);
+			return long.Parse(value as string, NumberStyles.HexNumber);
 		}
 	}
 }
